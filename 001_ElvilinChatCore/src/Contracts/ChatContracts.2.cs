@@ -1,5 +1,4 @@
 using System.Net.WebSockets;
-using Elvilin.Chat.Core.Models;
 
 namespace Elvilin.Chat.Core.Contracts;
 

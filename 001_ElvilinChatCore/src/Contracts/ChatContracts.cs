@@ -17,11 +17,11 @@ public sealed record ChatMedia(
     string ThumbUrl,
     string LocalPath,
     string LocalThumbPath,
-    long SizeBytes);
+    long SizeBytes = 0);
 
 /// <summary>
-/// Media compares by value, ChatMedia being a record; omitted trailing arguments default to empty
-/// strings and Direct.
+/// Media compares by value, ChatMedia being a record; omitted trailing arguments default to no
+/// media, Sent, empty strings and Direct.
 /// </summary>
 public sealed record ChatMessage(
     string LocalId,
@@ -31,8 +31,8 @@ public sealed record ChatMessage(
     DateTimeOffset SentAt,
     ChatMessageKind Kind,
     string Text,
-    ChatMedia Media,
-    ChatSendState SendState,
+    ChatMedia? Media = null,
+    ChatSendState SendState = ChatSendState.Sent,
     string Level = "",
     string RawJson = "",
     ChatConversationType ConversationType = ChatConversationType.Direct);

@@ -105,8 +105,6 @@ public sealed class ChatClient : IChatClient, IAsyncDisposable
 
     private async Task DisconnectCoreAsync(CancellationToken ct)
     {
-        // Cancelling first stops both loops from starting new work while the socket is closed.
-        _runCts?.Cancel();
         var ws = _ws;
         if (ws?.State == WebSocketState.Open)
         {
@@ -121,6 +119,9 @@ public sealed class ChatClient : IChatClient, IAsyncDisposable
             }
             catch (Exception ex) when (ex is WebSocketException or OperationCanceledException or InvalidOperationException) { }
         }
+        // The loops are cancelled only now: cancelling a pending receive aborts the socket, which
+        // would keep the logout and close above from going out.
+        _runCts?.Cancel();
         _ws?.Dispose(); _ws = null;
         // The loops are awaited after the socket is disposed so no loop still uses the old socket
         // or repository once the fields are reset; their usual shutdown exceptions are swallowed.
@@ -232,7 +233,7 @@ public sealed class ChatClient : IChatClient, IAsyncDisposable
         var sentAt = DateTimeOffset.UtcNow;
         var localId = "pending-" + Guid.NewGuid().ToString("N");
         var message = new ChatMessage(localId, groupId, userId, groupId, sentAt,
-            string.IsNullOrWhiteSpace(level) ? ChatMessageKind.Text : ChatMessageKind.Warning, text,
+            string.IsNullOrWhiteSpace(level) ? ChatMessageKind.Text : ChatMessageKind.System, text,
             SendState: ChatSendState.Pending, Level: level, ConversationType: ChatConversationType.Group);
         await repository.UpsertMessageAsync(message, incrementUnread: false, ct).ConfigureAwait(false);
         if (IdentityMatches(userId)) MessageReceived?.Invoke(this, message);
@@ -327,7 +328,7 @@ public sealed class ChatClient : IChatClient, IAsyncDisposable
 
     public async Task<ChatMessage> EnsureMediaCachedAsync(ChatMessage message, CancellationToken ct = default)
     {
-        if (message.Media is null || message.Kind is not (ChatMessageKind.Image or ChatMessageKind.Voice or ChatMessageKind.Video)) return message;
+        if (message.Media is null || message.Kind is not (ChatMessageKind.Image or ChatMessageKind.Audio or ChatMessageKind.Video)) return message;
         // A file already present on disk is returned as is, with no download and no store write.
         if (!string.IsNullOrWhiteSpace(message.Media.LocalPath) && System.IO.File.Exists(message.Media.LocalPath)) return message;
         var userId = _host.CurrentUserId;
