@@ -196,8 +196,9 @@ sealed class ChatServerState(Dictionary<string, string> accounts)
         return message;
     }
 
-    public async Task<IResult> UploadAsync(HttpContext context)
+    public async Task<IResult> UploadAsync(HttpRequest request)
     {
+        var context = request.HttpContext;
         if (UserOf(context) is not { } user) return Results.Unauthorized();
         var form = await context.Request.ReadFormAsync(context.RequestAborted);
         var to = form["to"].ToString();

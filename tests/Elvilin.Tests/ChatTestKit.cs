@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using Elvilin.Chat.Core.Contracts;
+using Elvilin.Chat.Core.Media;
 using Elvilin.Chat.Core.Services;
 
 namespace Elvilin.Tests;
@@ -50,9 +51,9 @@ public sealed class ChatWorld : IAsyncDisposable
 
     public TestHost Host(string user, string? dataDirectory = null) => new(user, WebSocketUrl, dataDirectory ?? DataDirectory);
 
-    public ChatClient Client(TestHost host)
+    public ChatClient Client(TestHost host, IChatImageProcessor? imageProcessor = null)
     {
-        var client = new ChatClient(host);
+        var client = new ChatClient(host, imageProcessor);
         _clients.Add(client);
         return client;
     }
@@ -97,4 +98,6 @@ public sealed class TestHost(string userId, Uri webSocketUrl, string dataDirecto
     public Uri WebSocketUrl => webSocketUrl;
     public string DataDirectory => dataDirectory;
     public bool AllowAttachments { get; set; } = true;
+    public ConcurrentQueue<string> Diagnostics { get; } = new();
+    public void ReportListDiagnostic(string eventName, int count) => Diagnostics.Enqueue($"{eventName} count={count}");
 }
