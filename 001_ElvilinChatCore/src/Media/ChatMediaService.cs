@@ -382,18 +382,24 @@ public sealed class ChatMediaService
         if (!valid) throw new InvalidDataException("聊天媒体文件格式无效");
     }
 
-    private string ResolveUserMediaCacheDirectory(string? ownerUserId = null)
+    private string ResolveUserMediaCacheDirectory(string? ownerUserId = null) =>
+        Path.Combine(ResolveUserDirectory(_host.DataDirectory, ownerUserId ?? _host.CurrentUserId), "media_cache");
+
+    /// <summary>
+    /// The per-user folder, shared with the user's ChatRepository database.
+    /// </summary>
+    internal static string ResolveUserDirectory(string dataDirectory, string userId)
     {
         // The user id is trimmed and upper-cased before hashing, so ids differing only in case or
         // surrounding spaces share one cache directory.
-        var owner = (ownerUserId ?? _host.CurrentUserId).Trim();
+        var owner = userId.Trim();
         // A blank id falls back to a shared anonymous directory rather than the data root.
         if (owner.Length == 0) owner = "__anonymous__";
         var digest = Convert.ToHexString(
             SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(owner.ToUpperInvariant()))).ToLowerInvariant();
         // The first 16 hex characters of the SHA-256 digest name the folder, keeping the user id
         // out of the path.
-        return Path.Combine(_host.DataDirectory, "chat", "users", digest[..16], "media_cache");
+        return Path.Combine(dataDirectory, "chat", "users", digest[..16]);
     }
 
     /// <summary>

@@ -1,6 +1,5 @@
-using System.Security.Cryptography;
-using System.Text;
 using Elvilin.Chat.Core.Contracts;
+using Elvilin.Chat.Core.Media;
 using Microsoft.Data.Sqlite;
 
 namespace Elvilin.Chat.Core.Storage;
@@ -198,16 +197,9 @@ public sealed class ChatRepository
         await transaction.CommitAsync(ct).ConfigureAwait(false);
     }
 
-    /// <summary>
-    /// The same folder ChatMediaService puts media_cache in: the first 16 hex digits of the SHA-256
-    /// of the trimmed, upper-cased id, with a shared folder for a blank one.
-    /// </summary>
     private async Task<SqliteConnection> OpenAsync(string userId, CancellationToken ct)
     {
-        var owner = userId.Trim();
-        if (owner.Length == 0) owner = "__anonymous__";
-        var digest = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(owner.ToUpperInvariant()))).ToLowerInvariant();
-        var directory = Path.Combine(_dataDirectory, "chat", "users", digest[..16]);
+        var directory = ChatMediaService.ResolveUserDirectory(_dataDirectory, userId);
         Directory.CreateDirectory(directory);
         var db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(directory, "chat.db") }.ToString());
         await db.OpenAsync(ct).ConfigureAwait(false);
