@@ -15,13 +15,14 @@ public sealed class ChatWorld : IAsyncDisposable
     private readonly Process _server;
     private readonly List<ChatClient> _clients = [];
 
-    private ChatWorld(Process server, Uri webSocketUrl)
+    private ChatWorld(Process server, ConcurrentQueue<string> serverOutput, Uri webSocketUrl)
     {
         _server = server;
+        ServerOutput = serverOutput;
         WebSocketUrl = webSocketUrl;
     }
 
-    public ConcurrentQueue<string> ServerOutput { get; } = new();
+    public ConcurrentQueue<string> ServerOutput { get; }
     public Uri WebSocketUrl { get; }
     public string DataDirectory { get; } = Directory.CreateTempSubdirectory("chat-tests-").FullName;
 
@@ -43,10 +44,7 @@ public sealed class ChatWorld : IAsyncDisposable
         };
         process.BeginOutputReadLine();
         var url = await listening.Task.WaitAsync(TimeSpan.FromSeconds(30));
-        var world = new ChatWorld(process, new Uri(url.Replace("http://", "ws://") + "/ws"));
-        foreach (var line in output) world.ServerOutput.Enqueue(line);
-        process.OutputDataReceived += (_, line) => { if (line.Data is not null) world.ServerOutput.Enqueue(line.Data); };
-        return world;
+        return new ChatWorld(process, output, new Uri(url.Replace("http://", "ws://") + "/ws"));
     }
 
     public TestHost Host(string user, string? dataDirectory = null) => new(user, WebSocketUrl, dataDirectory ?? DataDirectory);
