@@ -12,6 +12,8 @@ public class ChatClientJobTests
         await using var world = await StartAsync("alice", "bob");
         var bob = await world.LoginAsync("bob");
         await bob.SendTextAsync("alice", "are you there");
+        // The echo comes back once the server has counted the unread message.
+        await Eventually(async () => (await bob.LoadLocalHistoryAsync("alice")).Single().LocalId.StartsWith("msg-"));
         var alice = world.Client(world.Host("alice"));
         var statuses = new List<ChatConnectionStatus>();
         IReadOnlyDictionary<string, int>? unread = null;
@@ -156,7 +158,7 @@ public class ChatClientJobTests
     [Fact]
     public async Task SendTextGoesPendingThenSentAndReachesThePeer()
     {
-        await using var world = await StartAsync("alice", "bob");
+        await using var world = await StartAsync("alice", "bob", "carol");
         var alice = await world.LoginAsync("alice");
         var bob = await world.LoginAsync("bob");
         var states = new List<ChatSendState>();
@@ -171,6 +173,32 @@ public class ChatClientJobTests
         Assert.Equal(("alice", "hello bob"), (received.Single().ConversationId, received.Single().Text));
         Assert.Equal(1, (await bob.LoadConversationsAsync()).Single().UnreadCount);
         Assert.Equal(ChatSendState.Sent, Assert.Single(await alice.LoadLocalHistoryAsync("bob")).SendState);
+        await AssertCancelledSendIsFailedAsync(alice, "bob", ct => alice.SendTextAsync("bob", "cancel me", ct));
+
+        var host = world.Host("carol");
+        var switching = world.Client(host);
+        await switching.ConnectAsync();
+        await Eventually(() => switching.Status == ChatConnectionStatus.LoggedIn);
+        (host.CurrentUserId, host.PasswordOrDeviceToken) = ("alice", "alice-secret");
+        await switching.SendTextAsync("bob", "after switch");
+        await Eventually(() => received.Any(m => m.Text == "after switch"));
+    }
+
+    // The caller cancels once the pending message is shown; the message must still end up Failed,
+    // in the store and as an event, so it can be retried.
+    private static async Task AssertCancelledSendIsFailedAsync(ChatClient client, string conversationId, Func<CancellationToken, Task> send)
+    {
+        var cts = new CancellationTokenSource();
+        var failed = false;
+        client.MessageReceived += (_, m) => { if (m.Text == "cancel me") cts.Cancel(); };
+        client.MessageStateChanged += (_, m) =>
+        {
+            if (m.Text == "cancel me" && m.SendState == ChatSendState.Pending) cts.Cancel();
+            if (m.Text == "cancel me" && m.SendState == ChatSendState.Failed) failed = true;
+        };
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => send(cts.Token));
+        Assert.True(failed);
+        Assert.Equal(ChatSendState.Failed, (await client.LoadLocalHistoryAsync(conversationId)).Single(m => m.Text == "cancel me").SendState);
     }
 
     [Fact]
@@ -191,6 +219,7 @@ public class ChatClientJobTests
         Assert.All(received, m => Assert.Equal("grp-team", m.ConversationId));
         await Eventually(async () => (await alice.LoadLocalHistoryAsync("grp-team")).All(m => !m.LocalId.StartsWith("pending-")));
         Assert.Equal(2, (await alice.LoadLocalHistoryAsync("grp-team")).Count);
+        await AssertCancelledSendIsFailedAsync(alice, "grp-team", ct => alice.SendGroupTextAsync("grp-team", "cancel me", ct: ct));
     }
 
     [Fact]
@@ -212,6 +241,10 @@ public class ChatClientJobTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => alice.RetryTextAsync(sent));
         await Assert.ThrowsAsync<InvalidOperationException>(() => alice.RetryTextAsync(failed with { From = "bob" }));
         await Assert.ThrowsAsync<InvalidOperationException>(() => alice.RetryTextAsync(failed with { Kind = ChatMessageKind.Image }));
+        await AssertCancelledSendIsFailedAsync(alice, "bob", ct => alice.SendTextAsync("bob", "cancel me", ct));
+        var cancelled = (await alice.LoadLocalHistoryAsync("bob")).Single(m => m.Text == "cancel me");
+        await AssertCancelledSendIsFailedAsync(alice, "bob", ct => alice.RetryTextAsync(cancelled, ct));
+        await alice.RetryTextAsync(cancelled);
     }
 
     [Fact]

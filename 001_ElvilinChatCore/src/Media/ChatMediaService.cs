@@ -85,7 +85,7 @@ public sealed class ChatMediaService
         using var document = JsonDocument.Parse(text);
         var root = document.RootElement;
         // A missing or non-integer "code" counts as -1, so only an explicit 0 means success.
-        var code = root.TryGetProperty("code", out var codeElement) && codeElement.TryGetInt32(out var parsedCode)
+        var code = root.TryGetProperty("code", out var codeElement) && codeElement.ValueKind == JsonValueKind.Number && codeElement.TryGetInt32(out var parsedCode)
             ? parsedCode
             : -1;
         if (code != 0) return Failure(root.TryGetProperty("msg", out var msg) ? msg.GetString() ?? "上传失败" : "上传失败");

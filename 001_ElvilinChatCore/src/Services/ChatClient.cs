@@ -218,8 +218,9 @@ public sealed class ChatClient : IChatClient, IAsyncDisposable
         catch
         {
             // Any failure, cancellation included, leaves the stored message Failed before the
-            // exception is passed on.
-            await repository.UpdateSendStateAsync(localId, ChatSendState.Failed, ct).ConfigureAwait(false);
+            // exception is passed on; the write ignores the caller's token, which may be the very
+            // cancellation being handled.
+            await repository.UpdateSendStateAsync(localId, ChatSendState.Failed, CancellationToken.None).ConfigureAwait(false);
             if (IdentityMatches(userId)) MessageStateChanged?.Invoke(this, message with { SendState = ChatSendState.Failed });
             throw;
         }
@@ -251,7 +252,7 @@ public sealed class ChatClient : IChatClient, IAsyncDisposable
         }
         catch
         {
-            await repository.UpdateSendStateAsync(localId, ChatSendState.Failed, ct).ConfigureAwait(false);
+            await repository.UpdateSendStateAsync(localId, ChatSendState.Failed, CancellationToken.None).ConfigureAwait(false);
             if (IdentityMatches(userId)) MessageStateChanged?.Invoke(this, message with { SendState = ChatSendState.Failed });
             throw;
         }
@@ -286,7 +287,7 @@ public sealed class ChatClient : IChatClient, IAsyncDisposable
         }
         catch
         {
-            await repository.UpdateSendStateAsync(message.LocalId, ChatSendState.Failed, ct).ConfigureAwait(false);
+            await repository.UpdateSendStateAsync(message.LocalId, ChatSendState.Failed, CancellationToken.None).ConfigureAwait(false);
             // On failure the original message, which already has SendState Failed, is raised again
             // to undo the Pending shown above.
             if (IdentityMatches(userId)) MessageStateChanged?.Invoke(this, message);
@@ -559,8 +560,10 @@ public sealed class ChatClient : IChatClient, IAsyncDisposable
 
     private async Task EnsureLoggedInAsync(CancellationToken ct)
     {
-        // Already logged in means no connect call and no wait.
-        if (Status == ChatConnectionStatus.LoggedIn) return;
+        // Already logged in as the current user means no connect call and no wait; a login left
+        // from an account the host has switched away from goes through ConnectAsync, which
+        // reconnects as the current user.
+        if (Status == ChatConnectionStatus.LoggedIn && IdentityMatches(_connectionUserId)) return;
         await ConnectAsync(ct).ConfigureAwait(false);
         // ConnectAsync returns once login is sent; the loginResp that sets LoggedIn comes later on
         // the receive loop.
