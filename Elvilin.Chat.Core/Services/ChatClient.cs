@@ -447,8 +447,8 @@ public sealed class ChatClient : IChatClient, IAsyncDisposable
                 if (message is null) break;
                 // Own echoes are stored without raising the unread count; the returned flag gates
                 // the events, so the UI is told only when the upsert reports true.
-                var unread = await repository.UpsertMessageAsync(message, incrementUnread: message.From != connectionUserId, ct).ConfigureAwait(false);
-                if (!unread || !ConnectionStillOwnedBy(connectionUserId, ct)) break;
+                var isNew = await repository.UpsertMessageAsync(message, incrementUnread: message.From != connectionUserId, ct).ConfigureAwait(false);
+                if (!isNew || !ConnectionStillOwnedBy(connectionUserId, ct)) break;
                 MessageReceived?.Invoke(this, message);
                 ConversationsChanged?.Invoke(this, EventArgs.Empty);
                 break;
@@ -495,8 +495,8 @@ public sealed class ChatClient : IChatClient, IAsyncDisposable
                 // A group echo of our own message still updates the conversation list but raises
                 // no MessageReceived, since the sender already showed it locally as pending.
                 bool incoming = message.From != connectionUserId;
-                var unread = await repository.UpsertMessageAsync(message, incrementUnread: incoming, ct).ConfigureAwait(false);
-                if (!unread || !ConnectionStillOwnedBy(connectionUserId, ct)) break;
+                var isNew = await repository.UpsertMessageAsync(message, incrementUnread: incoming, ct).ConfigureAwait(false);
+                if (!isNew || !ConnectionStillOwnedBy(connectionUserId, ct)) break;
                 if (incoming) MessageReceived?.Invoke(this, message);
                 ConversationsChanged?.Invoke(this, EventArgs.Empty);
                 break;
