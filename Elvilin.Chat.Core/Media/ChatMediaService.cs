@@ -63,10 +63,9 @@ public sealed class ChatMediaService
         using var imageContent = new ByteArrayContent(prepared.ImageBytes);
         imageContent.Headers.ContentType = new MediaTypeHeaderValue(prepared.MimeType);
         form.Add(imageContent, "file", prepared.FileName);
-        var thumbnail = prepared.ThumbBytes;
-        if (thumbnail is { Length: > 0 })
+        if (prepared.ThumbBytes is { Length: > 0 })
         {
-            var thumbContent = new ByteArrayContent(thumbnail);
+            var thumbContent = new ByteArrayContent(prepared.ThumbBytes);
             thumbContent.Headers.ContentType = new MediaTypeHeaderValue("image/jpeg");
             form.Add(thumbContent, "thumb", "thumb.jpg");
         }
